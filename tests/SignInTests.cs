@@ -80,15 +80,17 @@ public class SignInTests(AdfsFixture adfs) : IClassFixture<AdfsFixture>
     private static HttpClient Client(WebApplicationFactory<Program> app) =>
         app.CreateClient(new() { AllowAutoRedirect = false, BaseAddress = new("https://localhost") });
 
-    // Follows the browser: challenge, the stand-in's sign-in form, then its post to the callback.
+    // Follows the browser: challenge, the stand-in's sign-in form, then its post to wreply.
     private static async Task<HttpResponseMessage> SignIn(HttpClient client, string groups)
     {
         var challenge = await client.GetAsync("/Admin");
         using var browser = new HttpClient();
         var answer = await browser.PostAsync(challenge.Headers.Location,
             new FormUrlEncodedContent(new Dictionary<string, string> { ["user"] = "alice", ["groups"] = groups }));
-        var fields = Regex.Matches(await answer.Content.ReadAsStringAsync(), "name=\"(\\w+)\" value=\"([^\"]*)\"")
+        var html = await answer.Content.ReadAsStringAsync();
+        var fields = Regex.Matches(html, "name=\"(\\w+)\" value=\"([^\"]*)\"")
             .ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
-        return await client.PostAsync("/signin-wsfed", new FormUrlEncodedContent(fields));
+        var wreply = WebUtility.HtmlDecode(Regex.Match(html, "action=\"([^\"]*)\"").Groups[1].Value);
+        return await client.PostAsync(wreply, new FormUrlEncodedContent(fields));
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the WS-Federation authentication options of ASP.NET Core, which is served only for
 // ASP.NET Core 2: the members that the AD FS provider sets and that WsFederationHandler reads.
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.WsFederation;
 using Microsoft.IdentityModel.Tokens;
@@ -13,10 +12,8 @@ namespace Microsoft.AspNetCore.Authentication.WsFederation;
 /// </summary>
 public static class WsFederationExtensions
 {
-    public const string AuthenticationScheme = "WsFederation";
-
     public static AuthenticationBuilder AddWsFederation(this AuthenticationBuilder builder, Action<WsFederationOptions> configureOptions)
-        => builder.AddRemoteScheme<WsFederationOptions, WsFederationHandler>(AuthenticationScheme, AuthenticationScheme, configureOptions);
+        => builder.AddRemoteScheme<WsFederationOptions, WsFederationHandler>("WsFederation", "WsFederation", configureOptions);
 }
 
 /// <summary>
