@@ -2,10 +2,10 @@
 // form that trusts whatever user and groups are typed, and SAML 2.0 tokens signed with a key made
 // at each start. For trying the program on one machine, never for guarding anything.
 using System.Net;
-using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.IdentityModel.Tokens.Saml2;
 
