@@ -46,8 +46,7 @@ public sealed class AdminRoleClaimsTransformation : IClaimsTransformation
         // Read on every call, so group changes take effect without restarting. Empty or missing
         // config means nobody is promoted.
         var configuredGroups = (_configuration[AuthEnvironment.AdminGroups] ?? string.Empty)
-            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .ToArray();
+            .Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
         if (configuredGroups.Length == 0)
         {
