@@ -18,9 +18,9 @@ public sealed class AdminRoleClaimsTransformation : IClaimsTransformation
         "http://schemas.xmlsoap.org/claims/Group"
     };
 
-    private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+    private readonly IConfiguration _configuration;
 
-    public AdminRoleClaimsTransformation(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    public AdminRoleClaimsTransformation(IConfiguration configuration)
     {
         _configuration = configuration;
     }

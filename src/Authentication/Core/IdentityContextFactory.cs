@@ -1,5 +1,4 @@
 using maintenance.Authentication.Abstractions;
-using maintenance.Authentication.Core;
 using System.Security.Claims;
 
 namespace maintenance.Authentication.Core;

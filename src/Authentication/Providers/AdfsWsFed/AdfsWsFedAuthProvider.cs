@@ -23,7 +23,7 @@ public sealed class AdfsWsFedAuthProvider : IAuthProvider
 
     public string Mode => AuthModes.WsFed;
 
-    AuthenticationBuilder IAuthProvider.Configure(AuthenticationBuilder builder, Microsoft.Extensions.Configuration.IConfiguration configuration)
+    AuthenticationBuilder IAuthProvider.Configure(AuthenticationBuilder builder, IConfiguration configuration)
     {
         // Metadata address and realm are validated only after the issuer list is built, so the
         // fallback issuer below may be derived from a value that is later rejected.

@@ -20,7 +20,7 @@ public sealed class OidcAuthProvider : IAuthProvider
     /// </summary>
     public string Mode => AuthModes.Oidc;
 
-    public AuthenticationBuilder Configure(AuthenticationBuilder builder, Microsoft.Extensions.Configuration.IConfiguration configuration)
+    public AuthenticationBuilder Configure(AuthenticationBuilder builder, IConfiguration configuration)
     {
         // Failing at startup is deliberate, so a misconfigured mode never runs without
         // authentication.
